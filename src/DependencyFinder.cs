@@ -879,11 +879,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
             if (specifyByExpression)
             {
-                // With throwExceptionOnFailure set, a failed expression throws into the step loop
-                // and is logged there. An expression that evaluates to empty is skipped without a
-                // message.
+                // Under the Build operation a failed expression is logged by the evaluation and
+                // gives null. That, like an expression that evaluates to empty, is then skipped.
                 path = TestStandUtility.EvaluatePathExpression(step, module.SequenceFilePath, _tsEngineAccessor, _logger,
-                    throwExceptionOnFailure: true);
+                    Operation.Build, findFile: true);
                 found = !string.IsNullOrEmpty(path);
             }
             else
@@ -1015,7 +1014,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     step,
                     _tsEngineAccessor,
                     logger: _logger,
-                    throwExceptionOnFailure: true);
+                    Operation.Build,
+                    findFile: false);
 
                 // An empty library path is skipped, not reported.
                 AddDependencyIfSpecified(relativeLibraryPath, step, sourceItem);

@@ -1,5 +1,4 @@
 using System;
-using NationalInstruments.PackageBuilder.Plugins.TestStand.SequenceFileStepUpdaters;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.Interop.AdapterAPI;
 

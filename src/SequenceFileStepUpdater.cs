@@ -895,8 +895,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             GenericStepUpdater genericStepUpdater)
         {
             var path = genericStepUpdater.GetStepPath(data.Step, sourcePropertyObject, _tsEngineAccessor,
-                Operation.DistributionBuildToSourcePluginStep, _logger, required: false, out var _);
-            // An empty path from an optional step path (required: false) is skipped.
+                Operation.DistributionBuildToSourcePluginStep, _logger, findFile: false, out var _);
+            // An empty path, such as one from an expression that cannot be evaluated, is skipped.
             if (!string.IsNullOrEmpty(path) && PathFromStagedSequenceFileToDependencyHasChanged(ref path, data))
             {
                 genericStepUpdater.SetStepPath(_sequenceFileStepUpdater, sourcePropertyObject, path);
