@@ -42,6 +42,8 @@ using NationalInstruments.TestStand.Interop.AdapterAPI;
 
 namespace NationalInstruments.TestStand.Interop.API
 {
+    // The members that the plug-in reads after a null check (?.) are virtual: Roslyn calls a non-virtual member
+    // directly there, and under Mono such a call bypasses the proxy of an object in the engine's AppDomain.
     public class SequenceFile : TestStandObject
     {
         private readonly XDocument _document;
@@ -55,7 +57,7 @@ namespace NationalInstruments.TestStand.Interop.API
 
         internal EngineClass Engine { get; }
 
-        public string Path { get; }
+        public virtual string Path { get; }
 
         public int NumSequences => _document.Root.Elements("Sequence").Count();
 
@@ -89,9 +91,9 @@ namespace NationalInstruments.TestStand.Interop.API
         {
         }
 
-        public string Name => Attr("Name");
+        public virtual string Name => Attr("Name");
 
-        public SequenceFile SequenceFile => OwnerFile;
+        public virtual SequenceFile SequenceFile => OwnerFile;
 
         public int GetNumSteps(StepGroups stepGroup)
         {
@@ -116,18 +118,18 @@ namespace NationalInstruments.TestStand.Interop.API
         {
         }
 
-        public string Name => Attr("Name");
+        public virtual string Name => Attr("Name");
 
         public string AdapterKeyName => Attr("Adapter");
 
         public StepType StepType => new StepType((string)Element.Attribute("Type") ?? "Action");
 
-        public Sequence Sequence => new Sequence(Element.Parent, OwnerFile);
+        public virtual Sequence Sequence => new Sequence(Element.Parent, OwnerFile);
 
         public Module Module => Module.Create(this, Element.Element("Module"));
 
         // A stable id when the file gives none: the same file, or a copy of it, gives the same ids.
-        public string UniqueStepId
+        public virtual string UniqueStepId
         {
             get
             {

@@ -1,0 +1,1 @@
+def analyze(values): return sum(values) / len(values)
