@@ -18,7 +18,7 @@ using NationalInstruments.PackageBuilder.Engine.Models;
 
 namespace Example
 {
-    internal static class Program
+    public static class Program
     {
         private static int Main(string[] args)
         {
@@ -122,7 +122,7 @@ namespace Example
         }
 
         /// <summary>As the host does when it loads a solution.</summary>
-        private static void ApplySolutionOptions(IPlugin plugin, ISolution solution)
+        public static void ApplySolutionOptions(IPlugin plugin, ISolution solution)
         {
             foreach (var option in solution.PluginConfigurationOptions.Select(o => o.Value).OfType<IDialogConfigurationOptionValues>())
             {
@@ -221,24 +221,10 @@ namespace Example
         /// <summary>The host's order: discovery of each item, analysis rules, pre-copy, copy, post-copy.</summary>
         private static void Build(IPlugin plugin, TargetRootDirectoryMapper targetRootDirectoryMapper, Solution solution, string stageDirectory)
         {
-            ApplySolutionOptions(plugin, solution);
-            var token = CancellationToken.None;
-            var group = solution.Group;
-            var items = group.Distributions.SelectMany(d => d.DistributionItems).OfType<DistributionFileItem>().ToList();
-
-            var sourceItemCreator = new SourceItemCreator();
-            plugin.PreDiscovery(token);
-            foreach (var item in items)
-            {
-                plugin.DiscoverDependencies(item.SourceAbsolutePath, sourceItemCreator, token, out var sourceItem);
-                item.SourceItem = sourceItem ?? sourceItemCreator.GetOrCreateItemReference(item.SourceAbsolutePath, false);
-            }
-
-            plugin.PostDiscovery(token);
-
+            DiscoverItems(plugin, solution);
             foreach (var rule in plugin.GetAnalysisRules().OfType<IAnalysisRule<IDistributionGroup>>())
             {
-                if (rule.Execute(group, token) is AnalysisReport report)
+                if (rule.Execute(solution.Group, CancellationToken.None) is AnalysisReport report)
                 {
                     Console.WriteLine("Analysis (" + rule.GetType().Name + "): " + report.MessageMetadata.Message);
                     if (report.Details != null)
@@ -248,17 +234,8 @@ namespace Example
                 }
             }
 
-            plugin.BuildPreCopy(group, token);
-            foreach (var item in items.Where(i => !i.SourceItem.PluginWillStage))
-            {
-                var stagedPath = targetRootDirectoryMapper.GetTargetStagePath(stageDirectory, item.DestinationRelativePath);
-                Directory.CreateDirectory(Path.GetDirectoryName(stagedPath));
-                File.Copy(item.SourceAbsolutePath, stagedPath, true);
-            }
-
-            plugin.BuildPostCopy(group, stageDirectory, token);
-
-            foreach (var package in group.Distributions.OfType<Package>())
+            Stage(plugin, targetRootDirectoryMapper, solution, stageDirectory);
+            foreach (var package in solution.Group.Distributions.OfType<Package>())
             {
                 Console.WriteLine("Package " + package.Name + " (" + package.Architecture + "):");
                 foreach (var item in package.DistributionItems.OfType<DistributionFileItem>())
@@ -271,6 +248,35 @@ namespace Example
                     Console.WriteLine("    " + file + "  (added by the plug-in)");
                 }
             }
+        }
+
+        /// <summary>Applies the solution's options and discovers the source item of each of its items.</summary>
+        public static void DiscoverItems(IPlugin plugin, Solution solution)
+        {
+            ApplySolutionOptions(plugin, solution);
+            var sourceItemCreator = new SourceItemCreator();
+            plugin.PreDiscovery(CancellationToken.None);
+            foreach (var item in solution.Group.Distributions.SelectMany(d => d.DistributionItems).OfType<DistributionFileItem>())
+            {
+                plugin.DiscoverDependencies(item.SourceAbsolutePath, sourceItemCreator, CancellationToken.None, out var sourceItem);
+                item.SourceItem = sourceItem ?? sourceItemCreator.GetOrCreateItemReference(item.SourceAbsolutePath, false);
+            }
+
+            plugin.PostDiscovery(CancellationToken.None);
+        }
+
+        /// <summary>Pre-copy, the copy of the items the plug-in does not stage itself, and post-copy.</summary>
+        public static void Stage(IPlugin plugin, TargetRootDirectoryMapper targetRootDirectoryMapper, Solution solution, string stageDirectory)
+        {
+            plugin.BuildPreCopy(solution.Group, CancellationToken.None);
+            foreach (var item in solution.Group.Distributions.SelectMany(d => d.DistributionItems).OfType<DistributionFileItem>().Where(i => !i.SourceItem.PluginWillStage))
+            {
+                var stagedPath = targetRootDirectoryMapper.GetTargetStagePath(stageDirectory, item.DestinationRelativePath);
+                Directory.CreateDirectory(Path.GetDirectoryName(stagedPath));
+                File.Copy(item.SourceAbsolutePath, stagedPath, true);
+            }
+
+            plugin.BuildPostCopy(solution.Group, stageDirectory, CancellationToken.None);
         }
 
         private static void PrintBuildSummary(IPlugin plugin)

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security;
+using Example;
 using NationalInstruments.PackageBuilder.Engine;
 using NationalInstruments.PackageBuilder.Plugins.TestStand;
 using Xunit;
@@ -91,6 +94,33 @@ namespace Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, content);
             return path;
+        }
+
+        /// <summary>
+        /// Writes a solution file holding the packages and the TestStand options, the plug-in's defaults with the given
+        /// positional entries changed, and loads it as the host does.
+        /// </summary>
+        public Solution WriteSolution(string path, string packages, params (int Index, string Value)[] options)
+        {
+            var values = ((IList<IConfigurationOptionValue>)Plugin.SolutionConfigurationOptions.Single().Value.GetValue())
+                .Select(v => v.GetValue() is PathContainer pathValue ? pathValue.Path : v.GetValue() is bool flag ? (flag ? "true" : "false") : (string)v.GetValue())
+                .ToList();
+            foreach (var option in options)
+            {
+                values[option.Index] = option.Value;
+            }
+
+            var optionXml = "<Option Source=\"TestStand Support\" Name=\"TestStand Options\">" + string.Concat(values.Select(v => "<Value>" + SecurityElement.Escape(v) + "</Value>")) + "</Option>";
+            return SolutionProvider.Load(Write(path, "<Solution>" + optionXml + packages + "</Solution>"));
+        }
+
+        /// <summary>Discovers, stages and post-processes the solution as the example program does; returns the stage.</summary>
+        public string Build(Solution solution)
+        {
+            var stageDirectory = Path.Combine(Machine, "stage");
+            Program.DiscoverItems(Plugin, solution);
+            Program.Stage(Plugin, TargetRootDirectoryMapper, solution, stageDirectory);
+            return stageDirectory;
         }
 
         /// <summary>Disposes the plug-in once, as the host does when it closes.</summary>

@@ -6,13 +6,16 @@ using System.Linq;
 
 namespace NationalInstruments.PackageBuilder.Engine
 {
+    // The plug-in's files spell the same kinds differently: DependencyFinder records the VIs, classes and containers of
+    // a project as MainVI, and its override packed libraries and their calling-context projects as Alternative;
+    // LvStager reads these as Normal and OverridePpl, SequenceFileStepUpdater the latter as Vi.
     public enum TransientDependencyType
     {
-        Normal,
         MainVI,
+        Normal = MainVI,
         Alternative,
-        OverridePpl,
-        Vi
+        OverridePpl = Alternative,
+        Vi = Alternative
     }
 
     public interface ITransientDependenciesContainer

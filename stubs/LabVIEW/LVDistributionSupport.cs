@@ -4,8 +4,9 @@
 // formats of its own:
 // - Settings: the environment variable LABVIEW_DIR names the LabVIEW folder, which holds LabVIEW.xml,
 //   <LabVIEW Version="19.0f2" Bitness="64"/>, and the vi.lib, user.lib and instr.lib folders.
-// - A VI (.vi, .vit, .ctl) is a text file. Lines "SubVI=<path>" name the VIs it calls (relative to its folder, or
-//   rooted), "Password=<text>" its password and "Diagram=<text>" its block diagram; other lines are kept as they are.
+// - A VI (.vi, .vit, .ctl) is a text file. Lines "SubVI=<path>" name the VIs it calls (relative to its folder, rooted,
+//   or below <vilib>, <userlib> or <instrlib>, LabVIEW's libraries), "Password=<text>" its password and
+//   "Diagram=<text>" its block diagram; other lines are kept as they are.
 // - An LLB or packed library (.llb, .lvlibp) is a file; a path below it ("x.llb/a.vi") names a member.
 // - A LabVIEW project (.lvproj) is XML: <Item Name= Type= URL=> elements, URL relative to the project's folder; build
 //   specifications are <Item Type="Packed Library"> elements under the item of Type "Build", with
@@ -379,6 +380,22 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 .Select(item => Path.GetFullPath(Path.Combine(projectDirectory, ToLocalPath((string)item.Attribute("URL")))));
         }
 
+        /// <summary>A "SubVI=" line's path: relative to the calling VI's folder, rooted, or in &lt;vilib&gt;, &lt;userlib&gt; or &lt;instrlib&gt;.</summary>
+        private string ResolveSubVI(string callerPath, string line)
+        {
+            var path = ToLocalPath(line.Substring("SubVI=".Length));
+            foreach (var library in new[] { "vi.lib", "user.lib", "instr.lib" })
+            {
+                var symbol = "<" + library.Replace(".", string.Empty) + ">";
+                if (path.StartsWith(symbol, StringComparison.OrdinalIgnoreCase))
+                {
+                    return Path.Combine(_labviewDirectory, library) + path.Substring(symbol.Length);
+                }
+            }
+
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(callerPath), path));
+        }
+
         private static bool IsVI(string path)
         {
             return _viExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
@@ -427,6 +444,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             public List<string> FilesNotStaged { get; } = new List<string>();
             public int StagedFileCount => _stagedFileCount;
 
+            /// <summary>
+            /// Stages the project's items, then the project, relinked to where its items went. An item without a destination
+            /// keeps its place relative to the project.
+            /// </summary>
             public void StageProject(LVProject project)
             {
                 var key = _options.OutputPpls ? project.SourcePath : string.Empty;
@@ -496,7 +517,12 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                     return line;
                 }
 
-                var subVI = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceVI), ToLocalPath(line.Substring("SubVI=".Length))));
+                var subVI = _ldi.ResolveSubVI(sourceVI, line);
+                if (GetExcludedLibraryPath(subVI) is string libraryPath)
+                {
+                    return "SubVI=" + libraryPath;
+                }
+
                 var stagedSubVI = GetStagedPath(subVI) ?? StageSupportVI(subVI, sourceVI);
                 return stagedSubVI == null ? line : "SubVI=" + MakeRelative(Path.GetDirectoryName(stagedVI), stagedSubVI);
             }
@@ -532,11 +558,6 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                     return null;
                 }
 
-                if (IsExcluded(sourcePath))
-                {
-                    return null;
-                }
-
                 var viDirectory = ToLocalPath(_options.ViDirectory ?? string.Empty);
                 if (Path.GetExtension(viDirectory).Equals(".llb", StringComparison.OrdinalIgnoreCase))
                 {
@@ -546,7 +567,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 return StageFile(sourcePath, Path.Combine(viDirectory, Path.GetFileName(sourcePath)), string.Empty);
             }
 
-            private bool IsExcluded(string sourcePath)
+            /// <returns>The symbolic path, such as "&lt;vilib&gt;/x.vi", of a VI in a library the options exclude; else null.</returns>
+            private string GetExcludedLibraryPath(string sourcePath)
             {
                 var excludedLibraries = new[]
                 {
@@ -554,8 +576,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                     _options.LVOptions.ExcludeUserLib ? "user.lib" : null,
                     _options.LVOptions.ExcludeInstrLib ? "instr.lib" : null
                 };
-                return excludedLibraries.Where(library => library != null)
-                    .Any(library => sourcePath.StartsWith(Path.Combine(_ldi._labviewDirectory, library) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                var library = excludedLibraries.FirstOrDefault(l => l != null
+                    && sourcePath.StartsWith(Path.Combine(_ldi._labviewDirectory, l) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                return library == null ? null : "<" + library.Replace(".", string.Empty) + ">" + sourcePath.Substring(Path.Combine(_ldi._labviewDirectory, library).Length);
             }
 
             /// <summary>Support VIs in an LLB: the LLB lists its members, each followed by the member's lines.</summary>
@@ -572,8 +595,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 // Members call each other by name inside the LLB, so their links stay as they are.
                 foreach (var line in File.ReadAllLines(sourcePath).Where(l => l.StartsWith("SubVI=", StringComparison.Ordinal)))
                 {
-                    var subVI = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourcePath), ToLocalPath(line.Substring("SubVI=".Length))));
-                    if (GetStagedPath(subVI) == null)
+                    var subVI = _ldi.ResolveSubVI(sourcePath, line);
+                    if (GetStagedPath(subVI) == null && GetExcludedLibraryPath(subVI) == null)
                     {
                         StageSupportVI(subVI, sourcePath);
                     }

@@ -1,6 +1,6 @@
 // Stand-in for the TestStand adapter API (NationalInstruments.TestStand.Interop.AdapterAPI): the LabVIEW code module.
 // It wraps a <Module> element (format in Api/SequenceFile.cs). Paths resolve like the engine's FindFile, relative to
-// the step's sequence file. BuildBinary reads a LabVIEW project (.lvproj), in the format shared with the LabVIEW
+// the step's sequence file; the VI or class of a module with a project is looked up among the project's items. BuildBinary reads a LabVIEW project (.lvproj), in the format shared with the LabVIEW
 // distribution stand-in:
 //     <Project>
 //       <Item Name="My Computer" Type="My Computer">
@@ -45,17 +45,18 @@ namespace NationalInstruments.TestStand.Interop.AdapterAPI
             return this;
         }
 
-        // A class member's VI is also looked for in the class file's folder.
+        // A VI or class of a project is the project's item of that file name, wherever the project keeps it. Otherwise a
+        // class member's VI is also looked for in the class file's folder.
         public bool GetVIAbsolutePath(out string absolutePath)
         {
             var classFolder = GetClassAbsolutePath(out var classPath) ? Path.GetDirectoryName(classPath) : null;
-            absolutePath = classFolder == null ? Locate(VIPath) : Locate(VIPath, classFolder);
+            absolutePath = LocateInProject(VIPath) ?? (classFolder == null ? Locate(VIPath) : Locate(VIPath, classFolder));
             return absolutePath != null;
         }
 
         public bool GetClassAbsolutePath(out string absolutePath)
         {
-            absolutePath = Locate(ClassPath);
+            absolutePath = LocateInProject(ClassPath) ?? Locate(ClassPath);
             return absolutePath != null;
         }
 
@@ -127,6 +128,21 @@ namespace NationalInstruments.TestStand.Interop.AdapterAPI
             {
                 Element.Add(new XText(File.ReadAllText(FileLocator.ToNative(path))));
             }
+        }
+
+        private string LocateInProject(string path)
+        {
+            var projectPath = string.IsNullOrEmpty(ProjectPath) || string.IsNullOrEmpty(path) ? null : Locate(ProjectPath);
+            if (projectPath == null)
+            {
+                return null;
+            }
+
+            var fileName = Path.GetFileName(FileLocator.ToNative(path));
+            var url = StandIn.Load(projectPath, "Project", "LabVIEW project").Root.Descendants("Item")
+                .Select(item => (string)item.Attribute("URL"))
+                .FirstOrDefault(itemUrl => itemUrl != null && string.Equals(Path.GetFileName(FileLocator.ToNative(itemUrl)), fileName, System.StringComparison.OrdinalIgnoreCase));
+            return url == null ? null : Locate(FileLocator.Combine(Path.GetDirectoryName(projectPath), url));
         }
 
         private string Locate(string path, params string[] moreFolders)
