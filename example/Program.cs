@@ -91,17 +91,12 @@ namespace Example
             plugin.Initialize(null, sourceRootDirectoryMapper, targetRootDirectoryMapper, new FileSystemAccessor(), solutionProvider, logger, new PluginManager(plugin));
             targetRootDirectoryMapper.Register(plugin.TargetRootDirectories);
 
-            // The switches run before the solution is read.
-            var options = new OptionSet();
-            foreach (var parameter in plugin.CommandLineParameters.Where(p => p.CommandLineInvocationStage == CommandLineInvocationStage.BeforeSolution))
-            {
-                options.Add(parameter.Prototype, parameter.Description, parameter.Action);
-            }
-
+            var options = GetSwitches(plugin);
             var command = options.Parse(args);
             switch (command.FirstOrDefault())
             {
                 case null:
+                    ApplySolutionOptions(plugin, solutionProvider.CreateNew());
                     Describe(plugin);
                     break;
                 case "discover" when command.Count == 2:
@@ -119,6 +114,18 @@ namespace Example
 
             PrintBuildSummary(plugin);
             return 0;
+        }
+
+        /// <summary>The plug-in's switches that run before the solution is read; parsing runs them.</summary>
+        public static OptionSet GetSwitches(IPlugin plugin)
+        {
+            var options = new OptionSet();
+            foreach (var parameter in plugin.CommandLineParameters.Where(p => p.CommandLineInvocationStage == CommandLineInvocationStage.BeforeSolution))
+            {
+                options.Add(parameter.Prototype, parameter.Description, parameter.Action);
+            }
+
+            return options;
         }
 
         /// <summary>As the host does when it loads a solution.</summary>
