@@ -26,7 +26,8 @@ namespace Example
             IPlugin plugin;
             try
             {
-                plugin = ComposePlugin();
+                var directory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+                plugin = ComposePlugin(Assembly.LoadFrom(Path.Combine(directory, "NationalInstruments.PackageBuilder.Plugins.TestStand.dll")));
             }
             catch (Exception ex)
             {
@@ -62,10 +63,8 @@ namespace Example
         /// Composes from the plug-in assembly's types that load: its WPF dialog cannot load where there is no WPF, as a
         /// tolerant host allows.
         /// </summary>
-        private static IPlugin ComposePlugin()
+        public static IPlugin ComposePlugin(Assembly assembly)
         {
-            var directory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
-            var assembly = Assembly.LoadFrom(Path.Combine(directory, "NationalInstruments.PackageBuilder.Plugins.TestStand.dll"));
             Type[] types;
             try
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Security;
 using Example;
 using NationalInstruments.PackageBuilder.Engine;
@@ -42,7 +41,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("LABVIEW_DIR", LabVIEWDirectory);
             Environment.SetEnvironmentVariable("NI_FEATURE_TOGGLES", featureToggles);
 
-            Plugin = ComposePlugin();
+            Plugin = Program.ComposePlugin(typeof(Plugin).Assembly);
             Logger = new ConsoleLogger(_log);
             TargetRootDirectoryMapper = new TargetRootDirectoryMapper(Machine);
             SolutionProvider = new SolutionProvider(new[] { Plugin }, new SourceRootDirectoryMapper());
@@ -63,23 +62,6 @@ namespace Tests
 
         /// <summary>What the plug-in logged so far.</summary>
         public string Log => _log.ToString();
-
-        public static IPlugin ComposePlugin()
-        {
-            var assembly = typeof(Plugin).Assembly;
-            Type[] types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                // The WPF dialog does not load where there is no WPF.
-                types = ex.Types.Where(t => t != null).ToArray();
-            }
-
-            return new CompositionContainer(new TypeCatalog(types)).GetExportedValue<IPlugin>();
-        }
 
         public void Initialize()
         {

@@ -157,11 +157,6 @@ namespace NationalInstruments.PackageBuilder.Engine
                 Values.Add(item);
             }
         }
-
-        public Task ShowDialogAsync(object model)
-        {
-            return ShowDialog(Values, model);
-        }
     }
 
     /// <summary>

@@ -335,21 +335,16 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
 
         public void UpdateBuildSpecificationOutputPath(string lvProjectPath, string buildSpecificationName, string outputDirectory)
         {
-            var project = XDocument.Load(ToLocalPath(lvProjectPath));
+            var project = XDocument.Load(lvProjectPath.NormalizePathSeparators());
             var buildSpecification = GetBuildSpecifications(project).FirstOrDefault(item => (string)item.Attribute("Name") == buildSpecificationName)
                 ?? throw new ViCallException("The project " + lvProjectPath + " has no build specification named \"" + buildSpecificationName + "\".");
             SetProperty(buildSpecification, "Bld_localDestDir", outputDirectory);
-            project.Save(ToLocalPath(lvProjectPath));
+            project.Save(lvProjectPath.NormalizePathSeparators());
         }
 
         private void Raise(LdiLogMessage message)
         {
             MessageLogged?.Invoke(this, new MessageLoggedEventArgs(message));
-        }
-
-        private static string ToLocalPath(string path)
-        {
-            return string.IsNullOrEmpty(path) ? path : path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
         }
 
         private static IEnumerable<XElement> GetBuildSpecifications(XDocument project)
@@ -373,17 +368,17 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
         /// <summary>The full paths of the project's file items, build specifications left out.</summary>
         private static IEnumerable<string> GetProjectItemPaths(string projectPath)
         {
-            var projectDirectory = Path.GetDirectoryName(ToLocalPath(projectPath));
-            var project = XDocument.Load(ToLocalPath(projectPath));
+            var projectDirectory = Path.GetDirectoryName(projectPath.NormalizePathSeparators());
+            var project = XDocument.Load(projectPath.NormalizePathSeparators());
             return project.Descendants("Item")
                 .Where(item => item.Attribute("URL") != null && !item.Ancestors("Item").Any(a => (string)a.Attribute("Type") == "Build"))
-                .Select(item => Path.GetFullPath(Path.Combine(projectDirectory, ToLocalPath((string)item.Attribute("URL")))));
+                .Select(item => Path.GetFullPath(Path.Combine(projectDirectory, ((string)item.Attribute("URL")).NormalizePathSeparators())));
         }
 
         /// <summary>A "SubVI=" line's path: relative to the calling VI's folder, rooted, or in &lt;vilib&gt;, &lt;userlib&gt; or &lt;instrlib&gt;.</summary>
         private string ResolveSubVI(string callerPath, string line)
         {
-            var path = ToLocalPath(line.Substring("SubVI=".Length));
+            var path = line.Substring("SubVI=".Length).NormalizePathSeparators();
             foreach (var library in new[] { "vi.lib", "user.lib", "instr.lib" })
             {
                 var symbol = "<" + library.Replace(".", string.Empty) + ">";
@@ -435,7 +430,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 _ldi = ldi;
                 _options = options;
                 _topLevelItemPaths = topLevelItemPaths;
-                TargetRoot = Path.Combine(ToLocalPath(options.StageDataDirectory), ToLocalPath(options.TargetRootDirectory));
+                TargetRoot = Path.Combine(options.StageDataDirectory.NormalizePathSeparators(), options.TargetRootDirectory.NormalizePathSeparators());
             }
 
             public string TargetRoot { get; }
@@ -451,7 +446,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             public void StageProject(LVProject project)
             {
                 var key = _options.OutputPpls ? project.SourcePath : string.Empty;
-                var projectSourceDirectory = Path.GetDirectoryName(ToLocalPath(project.SourcePath));
+                var projectSourceDirectory = Path.GetDirectoryName(project.SourcePath.NormalizePathSeparators());
                 var projectDestinationDirectory = GetDirectoryName(project.DestinationRelativePath);
                 foreach (var item in project.ProjectItems)
                 {
@@ -480,7 +475,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
 
                 // A class member: the class goes to the destination, its member VI beside it.
                 StageFile(codeFile.ClassPath, codeFile.DestinationRelativePath, key);
-                StageFile(codeFile.SourcePath, Path.Combine(GetDirectoryName(codeFile.DestinationRelativePath), Path.GetFileName(ToLocalPath(codeFile.SourcePath))), key);
+                StageFile(codeFile.SourcePath, Path.Combine(GetDirectoryName(codeFile.DestinationRelativePath), Path.GetFileName(codeFile.SourcePath.NormalizePathSeparators())), key);
             }
 
             /// <summary>Support VIs are the VIs that staged VIs call and that are not staged themselves.</summary>
@@ -524,7 +519,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 }
 
                 var stagedSubVI = GetStagedPath(subVI) ?? StageSupportVI(subVI, sourceVI);
-                return stagedSubVI == null ? line : "SubVI=" + MakeRelative(Path.GetDirectoryName(stagedVI), stagedSubVI);
+                return stagedSubVI == null ? line : "SubVI=" + Path.GetDirectoryName(stagedVI).MakeRelativePathTo(stagedSubVI);
             }
 
             private string GetStagedPath(string sourcePath)
@@ -542,7 +537,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             /// <returns>Where the VI was staged, or null when it is left where it is.</returns>
             private string StageSupportVI(string sourcePath, string callerPath)
             {
-                if (_topLevelItemPaths.Any(item => string.Equals(ToLocalPath(item.SourceAbsolutePath), sourcePath, StringComparison.OrdinalIgnoreCase)))
+                if (_topLevelItemPaths.Any(item => string.Equals(item.SourceAbsolutePath.NormalizePathSeparators(), sourcePath, StringComparison.OrdinalIgnoreCase)))
                 {
                     // Staged by its own call, in its own target root.
                     return null;
@@ -558,7 +553,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                     return null;
                 }
 
-                var viDirectory = ToLocalPath(_options.ViDirectory ?? string.Empty);
+                var viDirectory = (_options.ViDirectory ?? string.Empty).NormalizePathSeparators();
                 if (Path.GetExtension(viDirectory).Equals(".llb", StringComparison.OrdinalIgnoreCase))
                 {
                     return AddToLlb(sourcePath, viDirectory);
@@ -608,8 +603,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             /// <returns>The staged path, or null when the source is missing.</returns>
             private string StageFile(string sourcePath, string destinationRelativePath, string key)
             {
-                sourcePath = ToLocalPath(sourcePath);
-                var destinationPath = Path.Combine(TargetRoot, ToLocalPath(destinationRelativePath));
+                sourcePath = sourcePath.NormalizePathSeparators();
+                var destinationPath = Path.Combine(TargetRoot, destinationRelativePath.NormalizePathSeparators());
                 if (_stagedPaths.TryGetValue(sourcePath, out var stagedPath))
                 {
                     return stagedPath;
@@ -655,11 +650,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 var sourceDirectory = Path.GetDirectoryName(sourceProjectPath);
                 foreach (var item in project.Descendants("Item").Where(i => i.Attribute("URL") != null))
                 {
-                    var itemSourcePath = Path.GetFullPath(Path.Combine(sourceDirectory, ToLocalPath((string)item.Attribute("URL"))));
+                    var itemSourcePath = Path.GetFullPath(Path.Combine(sourceDirectory, ((string)item.Attribute("URL")).NormalizePathSeparators()));
                     var itemStagedPath = GetStagedPath(itemSourcePath);
                     if (itemStagedPath != null)
                     {
-                        item.SetAttributeValue("URL", MakeRelative(Path.GetDirectoryName(stagedProjectPath), itemStagedPath));
+                        item.SetAttributeValue("URL", Path.GetDirectoryName(stagedProjectPath).MakeRelativePathTo(itemStagedPath));
                     }
                 }
 
@@ -673,8 +668,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             private void BuildPackedLibrary(LVProject project, string key)
             {
                 var projectDestinationDirectory = GetDirectoryName(project.DestinationRelativePath);
-                var pplPath = Path.Combine(TargetRoot, projectDestinationDirectory, Path.GetFileNameWithoutExtension(ToLocalPath(project.SourcePath)) + ".lvlibp");
-                var members = project.ProjectItems.Select(item => Path.GetFileName(ToLocalPath(item.SourcePath))).ToList();
+                var pplPath = Path.Combine(TargetRoot, projectDestinationDirectory, Path.GetFileNameWithoutExtension(project.SourcePath.NormalizePathSeparators()) + ".lvlibp");
+                var members = project.ProjectItems.Select(item => Path.GetFileName(item.SourcePath.NormalizePathSeparators())).ToList();
                 File.WriteAllLines(pplPath, new[]
                 {
                     "Company=" + _options.PplOptions.PplCompanyName,
@@ -683,12 +678,12 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 }.Concat(members.Select(member => "Member=" + member)));
                 foreach (var item in project.ProjectItems)
                 {
-                    AddTransform(key, item.SourcePath, Path.Combine(pplPath, Path.GetFileName(ToLocalPath(item.SourcePath))));
-                    if (_options.PplOptions.PplIncludeSource && File.Exists(ToLocalPath(item.SourcePath)))
+                    AddTransform(key, item.SourcePath, Path.Combine(pplPath, Path.GetFileName(item.SourcePath.NormalizePathSeparators())));
+                    if (_options.PplOptions.PplIncludeSource && File.Exists(item.SourcePath.NormalizePathSeparators()))
                     {
-                        var sourceCopy = Path.Combine(TargetRoot, ToLocalPath(_options.PplOptions.PplSourceTargetRoot ?? string.Empty), Path.GetFileName(ToLocalPath(item.SourcePath)));
+                        var sourceCopy = Path.Combine(TargetRoot, (_options.PplOptions.PplSourceTargetRoot ?? string.Empty).NormalizePathSeparators(), Path.GetFileName(item.SourcePath.NormalizePathSeparators()));
                         _ldi._fileSystemAccessor.CreateDirectoryForFilePath(sourceCopy);
-                        _ldi._fileSystemAccessor.CopyFile(ToLocalPath(item.SourcePath), sourceCopy);
+                        _ldi._fileSystemAccessor.CopyFile(item.SourcePath.NormalizePathSeparators(), sourceCopy);
                     }
                 }
             }
@@ -705,7 +700,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
 
             private static string GetPathInProject(string projectDirectory, string itemPath)
             {
-                itemPath = ToLocalPath(itemPath);
+                itemPath = itemPath.NormalizePathSeparators();
                 return itemPath.StartsWith(projectDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                     ? itemPath.Substring(projectDirectory.Length + 1)
                     : Path.GetFileName(itemPath);
@@ -713,13 +708,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
 
             private static string GetDirectoryName(string relativePath)
             {
-                return Path.GetDirectoryName(ToLocalPath(relativePath)) ?? string.Empty;
-            }
-
-            private static string MakeRelative(string fromDirectory, string toPath)
-            {
-                var from = new Uri(fromDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
-                return Uri.UnescapeDataString(from.MakeRelativeUri(new Uri(toPath)).ToString()).Replace('/', Path.DirectorySeparatorChar);
+                return Path.GetDirectoryName(relativePath.NormalizePathSeparators()) ?? string.Empty;
             }
         }
     }
