@@ -422,7 +422,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             private readonly TopLevelItemPath[] _topLevelItemPaths;
             // Source path -> staged path, for relinking.
             private readonly Dictionary<string, string> _stagedPaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            private readonly List<string> _stagedVIs = new List<string>();
+            private readonly List<(string Source, string Staged)> _stagedVIs = new List<(string Source, string Staged)>();
             private int _stagedFileCount;
 
             public Staging(LVDistributionInterface ldi, BuildOptions options, TopLevelItemPath[] topLevelItemPaths)
@@ -483,9 +483,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             {
                 for (var i = 0; i < _stagedVIs.Count; i++)
                 {
-                    var stagedVI = _stagedVIs[i];
+                    var (sourceVI, stagedVI) = _stagedVIs[i];
                     var lines = File.ReadAllLines(stagedVI).ToList();
-                    var sourceVI = _stagedPaths.First(entry => entry.Value == stagedVI).Key;
                     for (var lineIndex = 0; lineIndex < lines.Count; lineIndex++)
                     {
                         lines[lineIndex] = ProcessLine(lines[lineIndex], sourceVI, stagedVI);
@@ -632,7 +631,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
                 _stagedPaths[sourcePath] = destinationPath;
                 if (IsVI(copyTo))
                 {
-                    _stagedVIs.Add(copyTo);
+                    _stagedVIs.Add((copyFrom, copyTo));
                 }
                 else if (Path.GetExtension(copyTo).Equals(".lvproj", StringComparison.OrdinalIgnoreCase))
                 {
