@@ -580,14 +580,15 @@ namespace NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport
             {
                 var llbPath = Path.Combine(TargetRoot, llbRelativePath);
                 var memberName = Path.GetFileName(sourcePath);
+                var lines = File.ReadAllLines(sourcePath);
                 Directory.CreateDirectory(Path.GetDirectoryName(llbPath));
-                File.AppendAllLines(llbPath, new[] { "Member=" + memberName }.Concat(File.ReadAllLines(sourcePath).Select(line => "  " + line)));
+                File.AppendAllLines(llbPath, new[] { "Member=" + memberName }.Concat(lines.Select(line => "  " + line)));
                 var stagedPath = Path.Combine(llbPath, memberName);
                 _stagedPaths[sourcePath] = stagedPath;
                 _stagedFileCount++;
                 AddTransform(string.Empty, sourcePath, stagedPath);
                 // Members call each other by name inside the LLB, so their links stay as they are.
-                foreach (var line in File.ReadAllLines(sourcePath).Where(l => l.StartsWith("SubVI=", StringComparison.Ordinal)))
+                foreach (var line in lines.Where(l => l.StartsWith("SubVI=", StringComparison.Ordinal)))
                 {
                     var subVI = _ldi.ResolveSubVI(sourcePath, line);
                     if (GetStagedPath(subVI) == null && GetExcludedLibraryPath(subVI) == null)
