@@ -72,29 +72,34 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // reported at the end of the call.
             lock (_dependencyFindingLock)
             {
-                // TestStand sequence file dependencies
-                _logger.Internal("Getting dependencies for: " + _sourceAbsolutePath);
-                if (TestStandUtility.IsWorkspaceFile(_sourceAbsolutePath))
+                try
                 {
-                    dependencies = GetWorkspaceDependencies(token);
+                    // TestStand sequence file dependencies
+                    _logger.Internal("Getting dependencies for: " + _sourceAbsolutePath);
+                    if (TestStandUtility.IsWorkspaceFile(_sourceAbsolutePath))
+                    {
+                        dependencies = GetWorkspaceDependencies(token);
+                    }
+                    else if (TestStandUtility.IsSequenceFile(_sourceAbsolutePath))
+                    {
+                        dependencies = GetSequenceFileDependencies(_sourceAbsolutePath, null, token);
+                    }
+                    else if (TestStandUtility.IsProjectFile(_sourceAbsolutePath))
+                    {
+                        dependencies = AddProjectFileDependency(token);
+                    }
+                    else
+                    {
+                        dependencies = null;
+                    }
+                    LogResults();
                 }
-                else if (TestStandUtility.IsSequenceFile(_sourceAbsolutePath))
+                finally
                 {
-                    dependencies = GetSequenceFileDependencies(_sourceAbsolutePath, null, token);
+                    // Unloading runs after the results are logged, and also when traversal throws,
+                    // such as on cancellation, so no module stays loaded in the engine.
+                    _tsEngineAccessor.UnloadAllModules();
                 }
-                else if (TestStandUtility.IsProjectFile(_sourceAbsolutePath))
-                {
-                    dependencies = AddProjectFileDependency(token);
-                }
-                else
-                {
-                    dependencies = null;
-                }
-                LogResults();
-                // Unloading runs only after the results are logged, and only when traversal
-                // finishes without throwing. A cancellation exception leaves this method before
-                // this line is reached.
-                _tsEngineAccessor.UnloadAllModules();
             }
         }
 
@@ -675,7 +680,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                 ContainerType type;
 
                 // Handle the case where this Class is in a container such as llb
-                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, classPath, out container, out viRelativePath, out type))
+                var classIsInContainer = TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, classPath, out container, out viRelativePath, out type);
+                if (classIsInContainer)
                 {
                     var llbTranDep = GetOrCreateTransientDependency(sourceItem, container,
                         TransientDependencyType.MainVI);
@@ -700,8 +706,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     GetOrCreateTransientDependency(classTranDep, viPath,
                         TransientDependencyType.MainVI);
                 }
-                else
+                else if (classIsInContainer)
                 {
+                    // Outside a container, AddLabVIEWProjectVITransientDependency has already
+                    // reported the missing VI.
                     AddFileNotFound(module.VIPath, step, module);
                 }
             }

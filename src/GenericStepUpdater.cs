@@ -51,8 +51,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         private static bool GetBooleanPropertyIfExists(PropertyObject propertyObject, string propertyPath)
         {
-            // An empty property name gives false without reading the property object.
-            return !string.IsNullOrEmpty(propertyPath) && propertyObject.GetValBoolean(propertyPath, 0);
+            // An empty property name, or a property the object lacks, gives false without reading
+            // the property.
+            return !string.IsNullOrEmpty(propertyPath) && propertyObject.Exists(propertyPath, 0) && propertyObject.GetValBoolean(propertyPath, 0);
         }
 
         private string GetExpressionStringForPathByExpression(PropertyObject stepPropertyObject)

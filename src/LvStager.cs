@@ -460,7 +460,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             var index = 0;
             foreach (var pplTransientDependency in callingContextLvProjectTransientDependency.TransientDependencies)
             {
-                projectItems[index++] = new LVCodeFile(LabVIEWCallTypes.kNormal, pplTransientDependency.SourcePath, string.Empty, GetOverridePplDestinationRelativePath(lvProjectDistributionFileItem, pplTransientDependency));
+                // Each library goes to the calling-context project's override folder, beside the project.
+                projectItems[index++] = new LVCodeFile(LabVIEWCallTypes.kNormal, pplTransientDependency.SourcePath, string.Empty,
+                    NiLongPath.Combine(GetOverridePplDirectory(lvProjectDistributionFileItem, callingContextLvProjectTransientDependency), NiLongPath.GetFileName(pplTransientDependency.SourcePath)));
             }
 
             return projectItems;

@@ -71,30 +71,37 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                 targetRootDirectoryMapper.GetTargetStagePath(data.StageDirectory, data.SequenceFileDistributionItem.DestinationRelativePath),
                 tsEngineAccessor, logger);
 
-            // Stored relative paths are resolved against the original source file. The mapper is
-            // keyed by source absolute paths, and only the staged copy opened above is edited and
-            // saved.
-            data.SourceSequenceFile = tsEngineAccessor.GetSequenceFileForInspection(data.SequenceFileDistributionItem.SourceAbsolutePath);
-
-            foreach (var step in TestStandUtility.GetSteps(stagedSequenceFile))
+            try
             {
-                // Step must be set before the adapter handlers run. GetDestinationPath reads its
-                // unique id, and the log details read its sequence and name.
-                data.Step = step;
-                UpdateStepPaths(data);
+                // Stored relative paths are resolved against the original source file. The mapper is
+                // keyed by source absolute paths, and only the staged copy opened above is edited and
+                // saved.
+                data.SourceSequenceFile = tsEngineAccessor.GetSequenceFileForInspection(data.SequenceFileDistributionItem.SourceAbsolutePath);
 
-                // Substeps are only scanned for custom step types; their paths are not rewritten.
-                foreach (var subStep in TestStandUtility.GetSubSteps(step))
+                foreach (var step in TestStandUtility.GetSteps(stagedSequenceFile))
                 {
-                    if (TestStandUtility.IsCustomStepType(subStep))
+                    // Step must be set before the adapter handlers run. GetDestinationPath reads its
+                    // unique id, and the log details read its sequence and name.
+                    data.Step = step;
+                    UpdateStepPaths(data);
+
+                    // Substeps are only scanned for custom step types; their paths are not rewritten.
+                    foreach (var subStep in TestStandUtility.GetSubSteps(step))
                     {
-                        data.CustomStepTypeNames.Add(subStep.StepType.Name);
+                        if (TestStandUtility.IsCustomStepType(subStep))
+                        {
+                            data.CustomStepTypeNames.Add(subStep.StepType.Name);
+                        }
                     }
                 }
+                // The staged copy is saved before release, so the edits persist.
+                SaveSequenceFile(stagedSequenceFile);
             }
-            // The staged copy is saved before release, so the edits persist.
-            SaveSequenceFile(stagedSequenceFile);
-            TestStandUtility.ReleaseSequenceFileOpenedForEditing(stagedSequenceFile, tsEngineAccessor);
+            finally
+            {
+                // The staged copy is released even when a step handler throws.
+                TestStandUtility.ReleaseSequenceFileOpenedForEditing(stagedSequenceFile, tsEngineAccessor);
+            }
         }
 
         private void SaveSequenceFile(SequenceFile sequenceFile)

@@ -130,7 +130,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // logical root. A stagedPath shorter than stageDirectory, or null from an empty
             // transform list, makes Substring throw.
             var pathWithoutStageDirectory = stagedPath.Substring(stageDirectory.Length).TrimStart(NiLongPath.DirectorySeparatorChar);
-            destinationLogicalRoot = _targetRootDirectoryMapper.GetLogicalNameFromNiPath(pathWithoutStageDirectory);
+            destinationLogicalRoot = _targetRootDirectoryMapper.GetLogicalNameFromNiPath(pathWithoutStageDirectory.GetPathTopDirectory());
             bool destinationRootFound = destinationLogicalRoot != null;
             if (destinationRootFound)
             {

@@ -953,9 +953,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // The stopwatch is stopped here and must be restarted before its next use, as
             // GetLvDistributionInterface does.
             stopwatch.Stop();
-            // Elapsed time is formatted as seconds with two decimals in the invariant culture. For
-            // example, 3.456 s is shown as "3.45".
-            var elapsedString = stopwatch.Elapsed.ToString("s\\.ff", System.Globalization.CultureInfo.InvariantCulture);
+            // Elapsed time is formatted as total seconds with two decimals in the invariant
+            // culture. For example, 3.456 s is shown as "3.46" and 75 s as "75.00".
+            var elapsedString = stopwatch.Elapsed.TotalSeconds.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             var fullMsg = message + StringExtensions.FormatUserText("{0} s", elapsedString);
             _logger.Info(fullMsg, Operation.Prepare, details: details);
         }

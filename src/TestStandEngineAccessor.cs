@@ -60,7 +60,17 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             _defaultAppDomainEngineForCleanupOnly = CreateDefaultAppDomainEngineForCleanupOnly(); // needed in CleanUpSeparateAppDomainTestStandEngine()
             // The call runs after the cleanup engine is created, so creation timing is recorded in
             // _initializationDetails before the remote engine starts.
-            _tsEngine = GetTestStandEngineInNewAppDomain();
+            try
+            {
+                _tsEngine = GetTestStandEngineInNewAppDomain();
+            }
+            catch
+            {
+                // The new domain is unloaded and the cleanup engine released before the failure
+                // is passed on.
+                CleanUpSeparateAppDomainTestStandEngine();
+                throw;
+            }
         }
 
         static public bool EnvironmentsFeatureEnabled { get; } = GetEnvironmentsFeatureEnabled();

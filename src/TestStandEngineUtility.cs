@@ -326,6 +326,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                         uiMessage.Acknowledge();
                         return;
                     }
+
+                    // Any other message is acknowledged too, so the engine can go on to post
+                    // ShutDownComplete.
+                    uiMessage.Acknowledge();
                 }
 
                 // A short pause between polls keeps the loop from spinning the CPU. It also runs

@@ -76,17 +76,18 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             }
 
             var envStagingTestStandDirectoryPhysicalPath = env.GetTestStandPath(TestStandPath, false);
-            if (!string.IsNullOrEmpty(environmentNiPathNamePath))
+            if (!string.IsNullOrEmpty(environmentNiPathNamePath) && !string.IsNullOrEmpty(envStagingTestStandDirectoryPhysicalPath))
             {
-                // Example: base "A" and environment path "B" give "A" + separator + "B". The join
-                // also happens when the environment path is empty, which leaves a trailing
-                // separator.
+                // Example: base "A" and environment path "B" give "A" + separator + "B". An
+                // environment that sets no path for this directory leaves it at the global path
+                // below.
                 return environmentNiPathNamePath + NiLongPath.DirectorySeparatorChar + envStagingTestStandDirectoryPhysicalPath;
             }
             else
             {
-                // With no base path, the global path is corrected for the package architecture
-                // first and then converted, with OldTarget also taken into account.
+                // With no base path or environment path, the global path is corrected for the
+                // package architecture first and then converted, with OldTarget also taken into
+                // account.
                 var testStandPath = _tsEngineAccessor.GetTestStandPath(TestStandPathGlobal);
                 testStandPath = CorrectArchitectureValueIfNeeded(testStandPath, Architecture);
 

@@ -74,7 +74,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         public static SequenceFile GetSequenceFileForInspection(string filePath, ITestStandEngine tsEngineAccessor, ILogger logger)
         {
             // A null result from the inspection call leads to a second attempt through the edit
-            // path. Any file opened that way is released in the finally block.
+            // path. Any file opened that way is released in the finally block and returned for
+            // inspection.
             SequenceFile sequenceFile = tsEngineAccessor.GetSequenceFileForInspection(filePath);
             if (sequenceFile == null)
             {
@@ -96,7 +97,6 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     if (sequenceFile != null)
                     {
                         tsEngineAccessor.ReleaseSequenceFileOpenedForEditing(sequenceFile);
-                        sequenceFile = null;
                     }
                 }
             }

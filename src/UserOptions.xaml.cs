@@ -309,7 +309,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         private void UpdateTargetRootDirectoriesOnTargetDistributionChanged(object s, PropertyChangedEventArgs e)
         {
-            var newArchitecture = GetEnvironmentTargetPackage().Architecture;
+            // As in the constructor, a name that matches no package falls back to windows_x64.
+            var newArchitecture = GetEnvironmentTargetPackage()?.Architecture ?? "windows_x64";
 
             _targetRootsFilter.Architecture = newArchitecture;
             _architectureSwapper.Architecture = ArchitectureSwapper.StringToArchitecture(newArchitecture);

@@ -68,6 +68,23 @@ namespace Tests
                 Assert.Equal("Express.vi", (string)modules[2].Attribute("VIPath"));
                 Assert.Equal(new[] { "Diagram=configured in the step" }, File.ReadAllLines(Path.Combine(stagedStation, "Express.vi")));
             }
+
+            using (var host = new TestHost())
+            {
+                // In a host root, a step that calls a support VI is pointed at the folder the support VIs were staged into.
+                WriteStation(host);
+                var sequenceFile = Path.Combine(host.Machine, "Station", "Main.seq");
+                var sequence = XDocument.Load(sequenceFile);
+                sequence.Root.Element("Sequence").Add(XElement.Parse("<Step Name=\"Help\" Adapter=\"G Flexible VI Adapter\"><Module CallType=\"VI\" VIPath=\"Support\\Helper.vi\"/></Step>"));
+                sequence.Save(sequenceFile);
+                var stage = host.Build(host.WriteSolution("Station/Public.solution", "<Package Name=\"Tests\" Architecture=\"windows_x64\">" +
+                    "<Item Source=\"Main.seq\" Destination=\"[Public Documents]\\Station\\Main.seq\"/><Item Source=\"VIs/Run.vi\" Destination=\"[Public Documents]\\Station\\VIs\\Run.vi\"/></Package>"));
+
+                var stagedStation = Path.Combine(stage, "PublicDocuments", "Station");
+                var modules = XDocument.Load(Path.Combine(stagedStation, "Main.seq")).Descendants("Module").ToList();
+                Assert.Equal("../SupportVIs/Helper.vi", ((string)modules[3].Attribute("VIPath")).Replace('\\', '/'));
+                Assert.True(File.Exists(Path.Combine(stagedStation, "../SupportVIs/Helper.vi")));
+            }
         }
 
         [Fact]

@@ -63,7 +63,7 @@ namespace Tests
             {
                 WriteFiles(host, "bin/c.dll", "src/c.c", "src/c.prj", "src/c.cws", "Lib.lvproj", "VIs/InProject.vi", "VIs/Loose.vi",
                     "Classes/Meter.lvclass", "Classes/Read.vi", "Lib/Tools.llb", "bin/Net.dll", "bin/Sub.htb", "bin/Auto.dll", "py/run.py",
-                    "data/limits.csv", "data/legacy.ini", "data/stream.csv", "tools/report.exe", "Libs/Deploy.lvlib", "VIs/Async.vi", "bin/sub.dll");
+                    "data/limits.csv", "data/legacy.ini", "data/stream.csv", "tools/report.exe", "tools/old.exe", "Libs/Deploy.lvlib", "VIs/Async.vi", "bin/sub.dll");
                 host.Write("Sub.seq", "<SequenceFile><Sequence Name=\"Sub\"><Step Name=\"s\" Adapter=\"C/CVI Flexible Prototype Adapter\"><Module ModulePath=\"bin/sub.dll\"/></Step></Sequence></SequenceFile>");
                 host.Write("Main.seq", @"<SequenceFile>
   <FileGlobals><Property Name=""SubFile"" Value=""Sub.seq""/></FileGlobals>
@@ -87,6 +87,7 @@ namespace Tests
     <Step Name=""Legacy"" Adapter=""None Adapter"" Type=""NI_VariableAndPropertyLoader""><Property Name=""file.path"" Value=""data\legacy.ini""/></Step>
     <Step Name=""Deploy"" Adapter=""None Adapter"" Type=""NI_LV_DeployLibrary""><Property Name=""Libraries""><Element><Property Name=""LibraryPath"" Value=""&quot;Libs\\Deploy.lvlib&quot;""/></Element></Property></Step>
     <Step Name=""Exe"" Adapter=""None Adapter"" Type=""CallExecutable""><Property Name=""Executable"" Value=""tools\report.exe""/><Property Name=""SpecifyExeByExpr"" Value=""false""/></Step>
+    <Step Name=""Older exe"" Adapter=""None Adapter"" Type=""CallExecutable""><Property Name=""Executable"" Value=""tools\old.exe""/></Step>
     <Step Name=""Csv"" Group=""Cleanup"" Adapter=""None Adapter"" Type=""NI_NewCsvFileInputRecordStream""><Property Name=""CsvFilePathExpr"" Value=""&quot;data/stream.csv&quot;""/><Property Name=""SpecifyPathByExpr"" Value=""true""/></Step>
   </Sequence>
 </SequenceFile>");
@@ -102,7 +103,7 @@ namespace Tests
                     "  Classes/Meter.lvclass", "    ~Classes/Read.vi",
                     "  Sub.seq", "    bin/sub.dll",
                     "  VIs/Async.vi", "  bin/Net.dll", "  bin/Sub.htb", "  bin/Auto.dll", "  py/run.py",
-                    "  data/limits.csv", "  data/legacy.ini", "  Libs/Deploy.lvlib", "  tools/report.exe", "  data/stream.csv"),
+                    "  data/limits.csv", "  data/legacy.ini", "  Libs/Deploy.lvlib", "  tools/report.exe", "  tools/old.exe", "  data/stream.csv"),
                     Tree(host, item));
                 Assert.True(item.DependentItems.Single(d => d.AbsolutePath.EndsWith("Loose.vi")).PluginWillStage);
                 Assert.False(item.DependentItems.Single(d => d.AbsolutePath.EndsWith("report.exe")).PluginWillStage);

@@ -66,6 +66,9 @@ namespace Tests
                 Program.ApplySolutionOptions(host.Plugin, solution);
                 Assert.Equal(Path.Combine(host.Machine, "env", "Public"), PublicDocumentsRoot(host).PhysicalPath);
                 Assert.Equal(Path.Combine("ProgramData", "Public"), PublicDocumentsRoot(host).NiPathName);
+                // The environment sets no application data path: that root stays at TestStand's own.
+                Assert.Equal(Path.Combine("ProgramData", "National Instruments", "TestStand 2019 (64-bit)"),
+                    host.Plugin.TargetRootDirectories.Single(r => r.LogicalName == "[TestStand Application Data]").NiPathName);
 
                 OptionValues(solution)[UseEnvironmentFile].SetValue(false);
                 Program.ApplySolutionOptions(host.Plugin, solution);

@@ -86,17 +86,14 @@ namespace NationalInstruments.PackageBuilder.Engine
         }
 
         /// <summary>
-        /// The root whose NiPathName starts niPath, segment by segment; the longest wins. Null when none does.
+        /// The root whose NiPathName is niPath, segment by segment (ignoring case). Null when none is.
         /// </summary>
         public string GetLogicalNameFromNiPath(string niPath)
         {
             var segments = PathExtensions.Segments(niPath);
             return RootDirectories
-                .Select(root => (root, length: PrefixLength(PathExtensions.Segments(root.NiPathName ?? string.Empty), segments)))
-                .Where(match => match.length > 0)
-                .OrderByDescending(match => match.length)
-                .Select(match => match.root.LogicalName)
-                .FirstOrDefault();
+                .FirstOrDefault(root => PathExtensions.Segments(root.NiPathName ?? string.Empty).SequenceEqual(segments, StringComparer.OrdinalIgnoreCase))
+                ?.LogicalName;
         }
 
         /// <summary>
