@@ -102,11 +102,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         public bool FindFile(string fileToFind, out string absolutePath, Interop.SequenceFile currentSequenceFile = null)
         {
             bool changed;
-            // The prompt and search-list options are passed as fixed numeric enum values, so every
+            // The prompt and search-list options are passed as fixed enum values, so every
             // call uses the same search behavior. The changed flag from the engine is discarded.
             return _engine.FindFile(fileToFind, out absolutePath, out changed,
-                (Interop.FindFilePromptOptions) 3,
-                (Interop.FindFileSearchListOptions) 1, false, currentSequenceFile);
+                Interop.FindFilePromptOptions.FindFileDoNotPrompt | Interop.FindFilePromptOptions.FindFilePromptForFile,
+                Interop.FindFileSearchListOptions.SearchCurrentSequenceFile, false, currentSequenceFile);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // GetSequenceFileForInspection, which delegates to the utility. Files obtained here
             // are meant to be released through ReleaseSequenceFileOpenedForEditing.
             return _engine.GetSequenceFileEx(path, 16,
-                (Interop.TypeConflictHandlerTypes) 1);
+                Interop.TypeConflictHandlerTypes.TypeConflictHandler_AlwaysAcceptFile);
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // Uses the same fixed type-conflict handler value as GetSequenceFileForEditing, so
             // type conflicts are handled the same way when a workspace is opened.
             return _engine.OpenWorkspaceFile(path, 1,
-                (Interop.TypeConflictHandlerTypes) 1);
+                Interop.TypeConflictHandlerTypes.TypeConflictHandler_AlwaysAcceptFile);
         }
 
         /// <summary>

@@ -454,11 +454,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             string absoluteVIPath;
             if (module.GetVIAbsolutePath(out absoluteVIPath))
             {
-                string container, prefix;
+                string container, pathInContainer;
                 ContainerType type;
                 // For a VI inside an LLB or another container, the container is the staged file
                 // and the VI is kept only as a transient entry under it, keyed by its full path.
-                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, absoluteVIPath, out container, out prefix, out type))
+                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, absoluteVIPath, out container, out pathInContainer, out type))
                 {
                     item = GetOrCreateDependentSourceItem(sourceItem, container);
                     SetSourceItemPluginWillStage(item);
@@ -570,12 +570,12 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             string overridePplAbsoluteFilePath;
             if (TryGetOverrideAbsolutePath(module, out overridePplAbsoluteFilePath))
             {
-                string container, extension;
+                string container, pathInContainer;
                 ContainerType type;
 
                 // For an override that lives inside a container, only the container file is
                 // recorded.
-                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, overridePplAbsoluteFilePath, out container, out extension, out type))
+                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, overridePplAbsoluteFilePath, out container, out pathInContainer, out type))
                 {
                     overridePplFile = container;
                 }
@@ -645,9 +645,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             if (module.GetVIAbsolutePath(out viPath))
             {
                 // Handle the case where this VI is in a container such as llb
-                string container, prefix;
+                string container, pathInContainer;
                 ContainerType type;
-                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, viPath, out container, out prefix, out type))
+                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, viPath, out container, out pathInContainer, out type))
                 {
                     // The container goes under the project and the VI goes under the container,
                     // each keyed by its absolute path.
@@ -676,11 +676,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             if (module.GetClassAbsolutePath(out classPath))
             {
                 ITransientDependency classTranDep;
-                string container, prefix, viRelativePath;
+                string container, pathInContainer;
                 ContainerType type;
 
                 // Handle the case where this Class is in a container such as llb
-                var classIsInContainer = TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, classPath, out container, out viRelativePath, out type);
+                var classIsInContainer = TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, classPath, out container, out pathInContainer, out type);
                 if (classIsInContainer)
                 {
                     var llbTranDep = GetOrCreateTransientDependency(sourceItem, container,
@@ -724,9 +724,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             string absoluteClassPath;
             if (module.GetClassAbsolutePath(out absoluteClassPath))
             {
-                string container, prefix;
+                string container, pathInContainer;
                 ContainerType type;
-                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, absoluteClassPath, out container, out prefix, out type))
+                if (TestStandUtility.IsLvFileInContainer(_fileSystemAccessor, absoluteClassPath, out container, out pathInContainer, out type))
                 {
                     // The container or class file becomes the new parent item, so the called VI is
                     // added beneath it and not beneath the sequence file.
@@ -866,7 +866,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         private void AddRunVIAsynchronouslyStepDependencies(IStep step, ISourceItem sequenceFileItem)
         {
-            var module = (LabVIEWModule)step.AsPropertyObject().GetPropertyObject("VIModule", 0);
+            var module = (LabVIEWModule)step.AsPropertyObject().GetPropertyObject("VIModule", (int)NationalInstruments.TestStand.Interop.API.PropertyOptions.PropOption_NoOptions);
             AddLabVIEWModuleDependencies(step, module, sequenceFileItem);
         }
 
@@ -940,8 +940,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         private void AddAutomationAdapterDependencies(IStep step, ISourceItem sourceItem)
         {
-            var pathModule = (ActiveXModule)step.Module;
-            var filePath = pathModule.FilePath;
+            var module = (ActiveXModule)step.Module;
+            var filePath = module.FilePath;
             if (!string.IsNullOrEmpty(filePath))
             {
                 AddDependency(filePath, step, sourceItem);
@@ -988,7 +988,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             {
                 token.ThrowIfCancellationRequested();
 
-                var source = sources.GetPropertyObjectByOffset(i, 0);
+                var source = sources.GetPropertyObjectByOffset(i, (int)NationalInstruments.TestStand.Interop.API.PropertyOptions.PropOption_NoOptions);
                 AddGenericStepDependencies(step, source, sequenceFileSourceItem, GenericStepUpdater.PropertyLoader);
             }
         }
@@ -1016,7 +1016,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             {
                 token.ThrowIfCancellationRequested();
 
-                var library = libraries.GetPropertyObjectByOffset(i, 0);
+                var library = libraries.GetPropertyObjectByOffset(i, (int)NationalInstruments.TestStand.Interop.API.PropertyOptions.PropOption_NoOptions);
                 var relativeLibraryPath = TestStandUtility.GetLibraryPath(
                     library,
                     step,
@@ -1161,10 +1161,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         private void LogFilesNotFound()
         {
-            foreach (var path in _filesNotFound)
+            foreach (var fileNotFound in _filesNotFound)
             {
-                var details = LogDetails.CreateTable(path.Value);
-                _logger.LogMessage(MessageMetadata.DependentFileNotFoundWhileDiscoveringDependencies, args: new object[] { path.Key },
+                var details = LogDetails.CreateTable(fileNotFound.Value);
+                _logger.LogMessage(MessageMetadata.DependentFileNotFoundWhileDiscoveringDependencies, args: new object[] { fileNotFound.Key },
                     details: details);
             }
         }

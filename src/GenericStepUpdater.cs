@@ -53,12 +53,12 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         {
             // An empty property name, or a property the object lacks, gives false without reading
             // the property.
-            return !string.IsNullOrEmpty(propertyPath) && propertyObject.Exists(propertyPath, 0) && propertyObject.GetValBoolean(propertyPath, 0);
+            return !string.IsNullOrEmpty(propertyPath) && propertyObject.Exists(propertyPath, (int)PropertyOptions.PropOption_NoOptions) && propertyObject.GetValBoolean(propertyPath, (int)PropertyOptions.PropOption_NoOptions);
         }
 
         private string GetExpressionStringForPathByExpression(PropertyObject stepPropertyObject)
         {
-            return stepPropertyObject.GetValString(PathByExpressionPropertyPath, 0);
+            return stepPropertyObject.GetValString(PathByExpressionPropertyPath, (int)PropertyOptions.PropOption_NoOptions);
         }
 
         public string GetStepPath(Step step, PropertyObject sourcePropertyObject, ITestStandEngine tsEngineAccessor, Operation operation, ILogger logger, bool findFile, out bool specifiedByExpression)
@@ -76,7 +76,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         private string GetPath(PropertyObject stepPropertyObject)
         {
-            return stepPropertyObject.GetValString(PathPropertyPath, 0);
+            return stepPropertyObject.GetValString(PathPropertyPath, (int)PropertyOptions.PropOption_NoOptions);
         }
 
         private string GetSettablePath(PropertyObject stepPropertyObject, string path)
@@ -86,20 +86,20 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             return IsPathSpecifiedByExpression(stepPropertyObject) ? "@\"" + path + "\"" : path;
         }
 
-        internal void SetStepPath(ISequenceFileStepUpdater sequenceFileStepPathUpdater, PropertyObject sourcePropertyObject, string path)
+        internal void SetStepPath(ISequenceFileStepUpdater sequenceFileStepUpdater, PropertyObject sourcePropertyObject, string path)
         {
             var newPath = GetSettablePath(sourcePropertyObject, path);
             // The mode is read again here, so the property written always matches the format
             // produced by GetSettablePath.
             var propertyToUpdate = IsPathSpecifiedByExpression(sourcePropertyObject) ? PathByExpressionPropertyPath : PathPropertyPath;
 
-            sequenceFileStepPathUpdater.UpdatePathInStepAction(
+            sequenceFileStepUpdater.UpdatePathInStepAction(
                 newPath,
                 (p) =>
                 {
                     // The write is deferred to the updater, which decides when or whether the
                     // action runs.
-                    sourcePropertyObject.SetValString(propertyToUpdate, 0, newPath);
+                    sourcePropertyObject.SetValString(propertyToUpdate, (int)PropertyOptions.PropOption_NoOptions, newPath);
                 });
         }
     }

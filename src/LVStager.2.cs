@@ -137,13 +137,13 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
           ? looseLVItem.SourcePath
           : looseLVItem.ClassPath;
 
-        string itemPath;
-        string containerName;
+        string containerPath;
+        string pathInContainer;
         ContainerType type;
-        if (TestStandUtility.IsLvFileInContainer(this.fileSystemAccessor, pathToMapper, out itemPath,
-                                                  out containerName, out type))
+        if (TestStandUtility.IsLvFileInContainer(this.fileSystemAccessor, pathToMapper, out containerPath,
+                                                  out pathInContainer, out type))
         {
-          pathToMapper = itemPath;
+          pathToMapper = containerPath;
         }
         else if (looseLVItem.IsExportedVi)
         {
@@ -231,11 +231,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
     private IEnumerable<LVCodeFile> GetLabviewProjectItems(ITestStandDistributionFileItem lvProjectDistributionFileItem,
       string destinationLabviewProjectDirectory)
     {
-      List<LVCodeFile> list = new List<LVCodeFile>();
+      List<LVCodeFile> projectItems = new List<LVCodeFile>();
 
       if (this.ShouldIncludeAllFilesInLVProject(lvProjectDistributionFileItem))
       {
-        this.AddAllFilesInLVProject(lvProjectDistributionFileItem, list);
+        this.AddAllFilesInLVProject(lvProjectDistributionFileItem, projectItems);
       }
       else
       {
@@ -252,7 +252,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
               // members share the class's destination path.
               var classLVCodeFile = new LVCodeFile(LabVIEWCallTypes.LabVIEWCallTypes_LV_CLASS, classDependency.SourcePath,
                                                    transientDependency.SourcePath, destinationRelativePath);
-              list.Add(classLVCodeFile);
+              projectItems.Add(classLVCodeFile);
             }
           }
           else if (TestStandUtility.IsLabviewLlb(destinationRelativePath))
@@ -261,19 +261,19 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                                                    Path.GetFileName(transientDependency.SourcePath));
 
             IEnumerable<LVCodeFile> lvCodeFiles = this.CreateLVCodeFilesForLlb(transientDependency, destinationRelativePath);
-            list.AddRange(lvCodeFiles);
+            projectItems.AddRange(lvCodeFiles);
           }
           else
           {
             var lvCodeFile = new LVCodeFile(LabVIEWCallTypes.LabVIEWCallTypes_Normal, transientDependency.SourcePath, string.Empty,
                                               destinationRelativePath);
-            list.Add(lvCodeFile);
+            projectItems.Add(lvCodeFile);
           }
           
         }
       }
 
-      return list.ToArray();
+      return projectItems.ToArray();
     }
 
     private string GetLabviewProjectItemDestinationRelativePath(string destinationLabviewProjectDirectory, string sourceItemFullPath)
@@ -291,7 +291,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
       return includeAllFilesInLabVIEWProjectOption != null && (bool)includeAllFilesInLabVIEWProjectOption.Value.GetValue();
     }
 
-    private void AddAllFilesInLVProject(ITestStandDistributionFileItem lvProjectDistributionFileItem, List<LVCodeFile> list)
+    private void AddAllFilesInLVProject(ITestStandDistributionFileItem lvProjectDistributionFileItem, List<LVCodeFile> projectItems)
     {
       List<string> messages;
       List<LVCodeFile> lvCodeFiles;
@@ -303,7 +303,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
       {
         TestStandUtility.AddTestStandPluginLogEntry(this.logger, LogLevel.Warning, message, Operation.TestStandBuild);
       }
-      list.AddRange(lvCodeFiles);
+      projectItems.AddRange(lvCodeFiles);
     }
 
     private IEnumerable<LVCodeFile> CreateLVCodeFilesForLlb(ITestStandDistributionFileItem distributionFileItem)
@@ -317,17 +317,17 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
     /// This is an iterator, so nothing runs until the result is enumerated; here that happens
     /// immediately in AddRange. An item with its own dependencies is treated as a class, and each
     /// dependency becomes an LV_CLASS member. The destination is the given path joined with the
-    /// containerName from IsLvFileInContainer.
+    /// pathInContainer from IsLvFileInContainer.
     /// </summary>
     private IEnumerable<LVCodeFile> CreateLVCodeFilesForLlb(ITransientDependenciesContainer llbSourceItem, string pathFromTargetRootDirectory)
     {
       foreach (ITransientDependency file in llbSourceItem.TransientDependencies)
       {
-        string itemPath;
-        string containerName;
+        string containerPath;
+        string pathInContainer;
         ContainerType type;
-        TestStandUtility.IsLvFileInContainer(this.fileSystemAccessor, file.SourcePath, out itemPath, out containerName, out type);
-        var pathInLlbFromTargetRootDirectory = Path.Combine(pathFromTargetRootDirectory, containerName);
+        TestStandUtility.IsLvFileInContainer(this.fileSystemAccessor, file.SourcePath, out containerPath, out pathInContainer, out type);
+        var pathInLlbFromTargetRootDirectory = Path.Combine(pathFromTargetRootDirectory, pathInContainer);
 
         if (file.TransientDependencies.Any())
         {

@@ -284,8 +284,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         private static void AddLvProjectToLabVIEWResultsMapper(LVProject lvProject, ILabVIEWResultsMapper labVIEWResultsMapper, Dictionary<string, ITestStandDistributionFileItem> distributionItemsBySourcePath)
         {
             var di = GetDistributionItemForSourcePath(lvProject.SourcePath, distributionItemsBySourcePath);
-            var originalProjectPath = di.OriginalNiPathName;
-            labVIEWResultsMapper.Add(lvProject, originalProjectPath);
+            labVIEWResultsMapper.Add(lvProject, di.OriginalNiPathName);
         }
 
         private void AddLooseViToLabVIEWResultsMapper(LVCodeFile looseVi, ILabVIEWResultsMapper labVIEWResultsMapper, Dictionary<string, ITestStandDistributionFileItem> distributionItemsBySourcePath)
@@ -307,8 +306,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             }
 
             var di = GetDistributionItemForSourcePath(absolutePath, distributionItemsBySourcePath);
-            var originalLooseViPath = di.OriginalNiPathName;
-            labVIEWResultsMapper.Add(looseVi, originalLooseViPath);
+            labVIEWResultsMapper.Add(looseVi, di.OriginalNiPathName);
         }
 
         private static ITestStandDistributionFileItem GetDistributionItemForSourcePath(string sourcePath,
@@ -481,12 +479,12 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         /// the project's destination. For example, a project staged to "Tests/Main.lvproj" with a
         /// dependency "C:/x/Drv.lvlibp" gives "Tests/Override files for Drv".
         /// </summary>
-        private string GetOverridePplDirectory(ITestStandDistributionFileItem lvProjectDistributionFileItem, ITransientDependency baseName)
+        private string GetOverridePplDirectory(ITestStandDistributionFileItem lvProjectDistributionFileItem, ITransientDependency transientDependency)
         {
             // DestinationRelativePath is reduced to its path below the top directory, so the
             // override folder is relative to the target root and not absolute.
             var lvProjectContainingDirectoryPath = NiLongPath.GetDirectoryName(lvProjectDistributionFileItem.DestinationRelativePath.GetRelativePathToTopDirectory());
-            var overridePplDirectory = string.Format(CultureInfo.InvariantCulture, OverrideFilesDirectoryName, NiLongPath.GetFileNameWithoutExtension(baseName.SourcePath));
+            var overridePplDirectory = string.Format(CultureInfo.InvariantCulture, OverrideFilesDirectoryName, NiLongPath.GetFileNameWithoutExtension(transientDependency.SourcePath));
             return NiLongPath.Combine(lvProjectContainingDirectoryPath, overridePplDirectory);
         }
 
@@ -519,30 +517,29 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     // Destinations for dependencies are flat: each one keeps only its file name
                     // under the project's destination folder, so the dependency's own subfolders
                     // are not kept.
-                    var absolutePathOfProjectDependency = NiLongPath.Combine(destinationLabVIEWProjectDirectory, NiLongPath.GetFileName(curTransientDependency.SourcePath));
+                    var destinationRelativePath = NiLongPath.Combine(destinationLabVIEWProjectDirectory, NiLongPath.GetFileName(curTransientDependency.SourcePath));
                     // The type test looks at the destination path, which keeps the source file
                     // name and so the source extension.
-                    if (TestStandUtility.IsLabVIEWClassFile(absolutePathOfProjectDependency))
+                    if (TestStandUtility.IsLabVIEWClassFile(destinationRelativePath))
                     {
                         foreach (var viTransientDependency in curTransientDependency.TransientDependencies)
                         {
                             // For class dependencies, each member VI is listed with the class as
                             // its container. The class file itself is not added as a separate
                             // entry.
-                            var looseVi = new LVCodeFile(LabVIEWCallTypes.kClass, viTransientDependency.SourcePath, curTransientDependency.SourcePath, absolutePathOfProjectDependency);
-                            lvprojectDependencies.Add(looseVi);
+                            var projectItem = new LVCodeFile(LabVIEWCallTypes.kClass, viTransientDependency.SourcePath, curTransientDependency.SourcePath, destinationRelativePath);
+                            lvprojectDependencies.Add(projectItem);
                         }
                     }
-                    else if (TestStandUtility.IsLabVIEWLlb(absolutePathOfProjectDependency))
+                    else if (TestStandUtility.IsLabVIEWLlb(destinationRelativePath))
                     {
-                        absolutePathOfProjectDependency = NiLongPath.Combine(destinationLabVIEWProjectDirectory, NiLongPath.GetFileName(curTransientDependency.SourcePath));
-                        var tempTransientDependencies = CreateLvCodeFilesForLlb(curTransientDependency, absolutePathOfProjectDependency);
-                        lvprojectDependencies.AddRange(tempTransientDependencies);
+                        destinationRelativePath = NiLongPath.Combine(destinationLabVIEWProjectDirectory, NiLongPath.GetFileName(curTransientDependency.SourcePath));
+                        lvprojectDependencies.AddRange(CreateLvCodeFilesForLlb(curTransientDependency, destinationRelativePath));
                     }
                     else
                     {
-                        var looseVi = new LVCodeFile(LabVIEWCallTypes.kNormal, curTransientDependency.SourcePath, string.Empty, absolutePathOfProjectDependency);
-                        lvprojectDependencies.Add(looseVi);
+                        var projectItem = new LVCodeFile(LabVIEWCallTypes.kNormal, curTransientDependency.SourcePath, string.Empty, destinationRelativePath);
+                        lvprojectDependencies.Add(projectItem);
                     }
                 }
             }
@@ -559,7 +556,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             return (includeAllFilesOption != null) && (bool)includeAllFilesOption.Value.GetValue();
         }
 
-        private void AddAllFilesInLvProject(ITestStandDistributionFileItem lvProjectDistributionFileItem, List<LVCodeFile> list)
+        private void AddAllFilesInLvProject(ITestStandDistributionFileItem lvProjectDistributionFileItem, List<LVCodeFile> projectItems)
         {
             _getLvDistributionInterface().GetVIsInProject(lvProjectDistributionFileItem.SourceAbsolutePath, out var lvCodeFiles, out var notIncludedFiles);
             // Files that LabVIEW could not list are reported, and staging goes on with the files
@@ -570,7 +567,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     new object[] { lvProjectDistributionFileItem.DestinationRelativePath }, LogDetails.CreateList(notIncludedFiles, addExtraSpacePaddingForNestedListsWithoutBullets: false));
             }
 
-            list.AddRange(lvCodeFiles);
+            projectItems.AddRange(lvCodeFiles);
         }
 
         private IEnumerable<LVCodeFile> CreateLvCodeFilesForLlb(ITestStandDistributionFileItem distributionFileItem)

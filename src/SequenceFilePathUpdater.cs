@@ -112,36 +112,36 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         private void UpdateStepPaths(SequenceFilePathData data)
         {
             // Steps whose adapter matches none of these branches are left unchanged.
-            var stepType = data.Step.AdapterKeyName;
-            if (TestStandUtility.IsCviOrDllAdapter(stepType))
+            var adapterKeyName = data.Step.AdapterKeyName;
+            if (TestStandUtility.IsCviOrDllAdapter(adapterKeyName))
             {
                 UpdateCviOrDllAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsLabVIEWAdapter(stepType))
+            else if (TestStandUtility.IsLabVIEWAdapter(adapterKeyName))
             {
                 UpdateLabviewAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsSequenceAdapter(stepType))
+            else if (TestStandUtility.IsSequenceAdapter(adapterKeyName))
             {
                 UpdateSequenceCallAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsDotNetAdapter(stepType))
+            else if (TestStandUtility.IsDotNetAdapter(adapterKeyName))
             {
                 UpdateDotNetAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsHTBasicAdapter(stepType))
+            else if (TestStandUtility.IsHTBasicAdapter(adapterKeyName))
             {
                 UpdateHTBasicAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsAutomationAdapter(stepType))
+            else if (TestStandUtility.IsAutomationAdapter(adapterKeyName))
             {
                 UpdateAutomationAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsNoneAdapter(stepType))
+            else if (TestStandUtility.IsNoneAdapter(adapterKeyName))
             {
                 UpdateNoneAdapterStepPaths(data);
             }
-            else if (TestStandUtility.IsPythonAdapter(stepType))
+            else if (TestStandUtility.IsPythonAdapter(adapterKeyName))
             {
                 UpdatePythonAdapterStepPaths(data);
             }

@@ -62,14 +62,14 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         private readonly Func<ILVDistributionInterface> _getLvDistributionInterface;
 
         public SequenceFileStepUpdater(ITestStandEngine tsEngineAccessor, IFileSystemAccessor fileSystemAccessor,
-            ITargetRootDirectoryMapper targetRootDirectoryMapper, ISequenceFileStepUpdater sequenceFileStepPathUpdater,
+            ITargetRootDirectoryMapper targetRootDirectoryMapper, ISequenceFileStepUpdater sequenceFileStepUpdater,
             ILogger logger, Func<ILVDistributionInterface> getLvDistributionInterface)
         {
             _tsEngineAccessor = tsEngineAccessor;
             _fileSystemAccessor = fileSystemAccessor;
             _targetRootDirectoryMapper = targetRootDirectoryMapper;
             _logger = logger;
-            _sequenceFileStepUpdater = sequenceFileStepPathUpdater;
+            _sequenceFileStepUpdater = sequenceFileStepUpdater;
             _getLvDistributionInterface = getLvDistributionInterface;
         }
 
@@ -504,9 +504,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // Only VI-type transient dependencies of the project are searched. A direct PPL match
             // is used by path suffix. A nested project is searched by file name alone among its
             // own dependencies.
-            var pplWithMatchedPath = lvProjectSourceItem.TransientDependencies
+            var viDependencies = lvProjectSourceItem.TransientDependencies
                 .Where(dependency => dependency.TransientDependencyType == TransientDependencyType.Vi);
-            foreach (var packedLibrary in pplWithMatchedPath)
+            foreach (var viDependency in viDependencies)
             {
                 string relativePath;
                 string relativePathToContainer;
@@ -515,11 +515,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                 // inside any container.
                 TestStandUtility.IsPathInContainer(overridePplRelativePath, out relativePath, out relativePathToContainer, out containerType);
 
-                if (TestStandUtility.IsLabVIEWPackedLibrary(packedLibrary.SourcePath))
+                if (TestStandUtility.IsLabVIEWPackedLibrary(viDependency.SourcePath))
                 {
-                    if (packedLibrary.SourcePath.PathEndsWith(relativePath))
+                    if (viDependency.SourcePath.PathEndsWith(relativePath))
                     {
-                        sourceOverridePplFullPath = packedLibrary.SourcePath;
+                        sourceOverridePplFullPath = viDependency.SourcePath;
                         return true;
                     }
                     else
@@ -527,11 +527,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                         continue;
                     }
                 }
-                else if (TestStandUtility.IsLabVIEWProjectFile(packedLibrary.SourcePath))
+                else if (TestStandUtility.IsLabVIEWProjectFile(viDependency.SourcePath))
                 {
                     // search for the file name in the tested library's container dependencies
                     relativePath = NiLongPath.GetFileName(relativePath);
-                    var containedPackedLibrary = packedLibrary.TransientDependencies
+                    var containedPackedLibrary = viDependency.TransientDependencies
                         .Where(dependency => dependency.SourcePath.PathEndsWith(relativePath));
                     foreach (var x in containedPackedLibrary)
                     {
@@ -862,7 +862,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
             for (int i = 0; i < numPropertyLoadSourceCollection; ++i)
             {
-                var sourceItem = propertyLoaderSources.GetPropertyObjectByOffset(i, 0);
+                var sourceItem = propertyLoaderSources.GetPropertyObjectByOffset(i, (int)PropertyOptions.PropOption_NoOptions);
                 GenericUpdateStepPath(data, sourceItem, GenericStepUpdater.PropertyLoader);
             }
         }
@@ -873,7 +873,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             var numLibsCollection = libsPropertyObject.GetNumElements();
             for (var libraryIndex = 0; libraryIndex < numLibsCollection; ++libraryIndex)
             {
-                var library = libsPropertyObject.GetPropertyObjectByOffset(libraryIndex, 0);
+                var library = libsPropertyObject.GetPropertyObjectByOffset(libraryIndex, (int)PropertyOptions.PropOption_NoOptions);
                 string libraryPath = TestStandUtility.GetLibraryPath(library, data.Step, _tsEngineAccessor, _logger, Operation.DistributionBuildToSourcePluginStep, false);
                 // An empty library path means nothing could be resolved for this entry, so it is
                 // skipped rather than mapped.
@@ -888,7 +888,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         {
             // The path is stored as a quoted string expression, so it is wrapped in literal double
             // quotes.
-            library.SetValString("LibraryPath", 0, "\"" + path + "\"");
+            library.SetValString("LibraryPath", (int)PropertyOptions.PropOption_NoOptions, "\"" + path + "\"");
         }
 
         private void GenericUpdateStepPath(SequenceFilePathData data, PropertyObject sourcePropertyObject,
@@ -906,7 +906,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         private void UpdateRunVIAsynchronouslyStepPaths(SequenceFilePathData data)
         {
             var module =
-                (LabVIEWModule)data.Step.AsPropertyObject().GetPropertyObject("VIModule", 0);
+                (LabVIEWModule)data.Step.AsPropertyObject().GetPropertyObject("VIModule", (int)PropertyOptions.PropOption_NoOptions);
             UpdateLabVIEWModulePaths(module, data);
         }
 

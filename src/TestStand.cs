@@ -140,8 +140,8 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // therefore has no items to group by.
             using (new LdiOperationLock(Operation.Discover, null))
             {
-                var t = new DependencyFinder(srcFullPath, sourceItemCreator, TestStandEngine, _logger, _fileSystemAccessor);
-                t.FindDependencies(token, out sourceItem);
+                var dependencyFinder = new DependencyFinder(srcFullPath, sourceItemCreator, TestStandEngine, _logger, _fileSystemAccessor);
+                dependencyFinder.FindDependencies(token, out sourceItem);
             }
         }
 
@@ -164,9 +164,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                         tsUserOptions, token);
 
                 // Update path in distribution sequence files.
-                var u = new SequenceFileStepUpdater(TestStandEngine, _fileSystemAccessor, _targetRootDirectoryMapper,
+                var sequenceFileStepUpdater = new SequenceFileStepUpdater(TestStandEngine, _fileSystemAccessor, _targetRootDirectoryMapper,
                     new SequenceFileStepPathUpdater(), _logger, GetLvDistributionInterface);
-                u.UpdatePathsInDistributionSequenceFiles(distributionGroup, stageDirectoryFullPath, finalPassVIFilePaths,
+                sequenceFileStepUpdater.UpdatePathsInDistributionSequenceFiles(distributionGroup, stageDirectoryFullPath, finalPassVIFilePaths,
                     tsUserOptions);
             }
         }
@@ -447,20 +447,20 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
             // Get list of NI path names matched with their corresponding IDistributionItems.
             // NI path name example: <package-build-directory>\SomeDirectory\VIs.lvlib:Another.lvclass:SomeVi.vi
-            var distributionSettings = distributionGroup.Distributions.SelectMany(distribution => 
+            var distributionItemsByDestination = distributionGroup.Distributions.SelectMany(distribution => 
                                                             distribution.DistributionItems.OfType<IDistributionFileItem>(), 
                                                             (distribution, fileItem) => fileItem)
                                                         .ToArray().Where(fileItem => fileItem.ProcessDuringStaging)
                                                         .Select(fileItem => (fileItem: fileItem, 
                                                             distributionItem: GetTestStandDistributionItem(fileItem, environmentFileDestinationPath, tsUserOptions))).GroupBy(a => a.distributionItem.NiPathName, a => a.distributionItem).ToArray();
 
-            var di = new LvStager(TestStandEngine, _fileSystemAccessor, GetLvDistributionInterface, _logger);
+            var lvStager = new LvStager(TestStandEngine, _fileSystemAccessor, GetLvDistributionInterface, _logger);
             ILabVIEWResultsMapper labviewResultsMapper = new LabVIEWResultsMapper();
-            di.StageDistributionItems(stageDataDirectory, distributionSettings, tsUserOptions, labviewResultsMapper, token);
+            lvStager.StageDistributionItems(stageDataDirectory, distributionItemsByDestination, tsUserOptions, labviewResultsMapper, token);
             // If we took a container (.aliaslib or .lvlibp) and copied only the containee (items within),
             // we need to create the designated containers and add to the final distribution. This is because
             // NIPathnameToDistributionItem understands containers and will expect containers to exist.
-            AddCreatedContainersToDistribution(distributionSettings.SelectMany(destinationLogicalGroup => destinationLogicalGroup,
+            AddCreatedContainersToDistribution(distributionItemsByDestination.SelectMany(destinationLogicalGroup => destinationLogicalGroup,
                 (destinationLogicalGroup, distributionItem) => distributionItem));
             AddSupportFilesToDesignatedDistribution(labviewResultsMapper, distributionGroup, stageDataDirectory, tsUserOptions);
             return labviewResultsMapper;
@@ -504,20 +504,20 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                 while (childrenToVisit.Any())
                 {
                     var child = childrenToVisit.Dequeue();
-                    var childDistributionItem = LdiOperationLock.GetDistributionItem(child.Values.First()).SourceItem;
+                    var childSourceItem = LdiOperationLock.GetDistributionItem(child.Values.First()).SourceItem;
                     var addedToParent = false;
-                    foreach (var d in childDistributionItem.GetParentFileItems())
+                    foreach (var parentFileItem in childSourceItem.GetParentFileItems())
                     {
-                        if (LdiOperationLock.ContainsDistributionItem(d.AbsolutePath))
+                        if (LdiOperationLock.ContainsDistributionItem(parentFileItem.AbsolutePath))
                         {
                             addedToParent = true;
-                            if (!parentsOfDistributionItems.ContainsKey(d.AbsolutePath))
+                            if (!parentsOfDistributionItems.ContainsKey(parentFileItem.AbsolutePath))
                             {
-                                parentsOfDistributionItems.Add(d.AbsolutePath, new LogDetailData(new List<string> { d.AbsolutePath }, new LogDetailData[0], showDetails, showDetails));
-                                childrenToVisit.Enqueue(parentsOfDistributionItems[d.AbsolutePath]);
+                                parentsOfDistributionItems.Add(parentFileItem.AbsolutePath, new LogDetailData(new List<string> { parentFileItem.AbsolutePath }, new LogDetailData[0], showDetails, showDetails));
+                                childrenToVisit.Enqueue(parentsOfDistributionItems[parentFileItem.AbsolutePath]);
                             }
 
-                            var parent = parentsOfDistributionItems[d.AbsolutePath];
+                            var parent = parentsOfDistributionItems[parentFileItem.AbsolutePath];
                             // A child can reach the same parent through more than one parent file
                             // item, so it is added only once.
                             if (!parent.ContainsChild(child))
@@ -708,17 +708,17 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         {
             var distributionItems = distributionGroup.Distributions.SelectMany(dist => dist.DistributionItems.OfType<IDistributionFileItem>(), (dist, di) => di);
 
-            foreach (var p in labviewResultsMapper.ProjectsBySourcePath.Values)
+            foreach (var project in labviewResultsMapper.ProjectsBySourcePath.Values)
             {
                 // Only projects whose source is not already in a distribution are placed here.
                 // They go next to the file item that brought in the transient dependency, under
                 // that item's top destination directory.
-                if (!sourceItemPathsToDistribution.ContainsKey(p.SourcePath))
+                if (!sourceItemPathsToDistribution.ContainsKey(project.SourcePath))
                 {
-                    var distributionOfDemigratedPpls = TestStandUtility.GetDistributionFileItemContainingTransientDependency(p.SourcePath, distributionItems);
+                    var distributionOfDemigratedPpls = TestStandUtility.GetDistributionFileItemContainingTransientDependency(project.SourcePath, distributionItems);
                     var prepackDestinationDir = PathExtensions.GetPathTopDirectory(distributionOfDemigratedPpls.DestinationRelativePath);
                     var prepackDestinationPath = _targetRootDirectoryMapper.GetTargetStagePath(stageDirectory,
-                        NiLongPath.Combine(prepackDestinationDir, p.DestinationRelativePath));
+                        NiLongPath.Combine(prepackDestinationDir, project.DestinationRelativePath));
                     distributionOfDemigratedPpls.OwnerDistribution.AddPluginAddedFile(prepackDestinationPath);
                 }
             }
@@ -793,13 +793,13 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     TestStandDirectoryManager.TestStandApplicationDataLogicalName)
                 )
             {
-                var d = (TestStandTargetRootDirectory) rootDirectory;
+                var testStandRootDirectory = (TestStandTargetRootDirectory) rootDirectory;
                 var engineConfigInTargetRootDir = new EngineEnvironmentClass();
                 // The staged copy of the environment file is read. That copy exists only if
                 // CopyEnvironmentFileIfNecessary ran first, as BuildPostCopy ensures.
                 engineConfigInTargetRootDir.ReadFile(environmentFileDestinationPath);
                 var engineConfigInTargetRootDirTestStandPath =
-                    engineConfigInTargetRootDir.GetTestStandPath(d.TestStandPath,
+                    engineConfigInTargetRootDir.GetTestStandPath(testStandRootDirectory.TestStandPath,
                         false);
 
                 // Remove target root directory logical name from the distribution destination
@@ -830,10 +830,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // destination is null, and that null later reaches GetTestStandDistributionItem.
             if (UseEnvironmentFileForStaging(tsUserOptions) && !string.IsNullOrEmpty(tsUserOptions.EnvironmentFilePath))
             {
-                var environemntFileName = NiLongPath.GetFileName(tsUserOptions.EnvironmentFilePath);
+                var environmentFileName = NiLongPath.GetFileName(tsUserOptions.EnvironmentFilePath);
                 environmentFileDestinationPath = NiLongPath.Combine(stageDataDirectory,
                     tsUserOptions.EnvironmentTargetRootDirectory.NiPathName,
-                    tsUserOptions.EnvironmentTargetRootSubdirectory, environemntFileName);
+                    tsUserOptions.EnvironmentTargetRootSubdirectory, environmentFileName);
                 _fileSystemAccessor.CreateDirectoryForFilePath(environmentFileDestinationPath);
                 _fileSystemAccessor.CopyFile(tsUserOptions.EnvironmentFilePath, environmentFileDestinationPath);
                 AddEnvironmentFileToDesignatedDistribution(distributionGroup, environmentFileDestinationPath, tsUserOptions);
@@ -896,10 +896,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             }
         }
 
-        public static string GetYearBasedVersionString(int value)
+        public static string GetYearBasedVersionString(int majorVersion)
         {
             // A major version of 19 gives "2019". The method assumes a two-digit major version.
-            return $"20{value}";
+            return $"20{majorVersion}";
         }
 
         private ITestStandEngine InitTestStandEngine()

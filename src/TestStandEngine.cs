@@ -37,15 +37,15 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
         public bool FindFile(string fileToFind, out string absolutePath, SequenceFile currentSequenceFile = null)
         {
-            bool fileFound;
+            bool changed;
             return _engine.FindFile(
                 fileToFind,
                 out absolutePath,
-                out fileFound,
+                out changed,
                 FindFilePromptOptions.FindFileDoNotPrompt | FindFilePromptOptions.FindFilePromptForFile,
                 FindFileSearchListOptions.SearchCurrentSequenceFile,
                 false,
-                currentSequenceFile as object);
+                currentSequenceFile);
         }
 
         public IEnumerable<IEnumerable<string>> InitializationDetails => _initializationDetails.Details;

@@ -5,7 +5,6 @@ using NationalInstruments.PackageBuilder.Engine;
 using NationalInstruments.PackageBuilder.Plugins.LVDistributionSupport;
 using NationalInstruments.Restricted;
 using NationalInstruments.TestStand.Interop.API;
-using Enumerable = System.Linq.Enumerable;
 
 namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 {

@@ -4,7 +4,7 @@ using NationalInstruments.PackageBuilder.Engine;
 using NationalInstruments.PackageBuilder.Engine.Models;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.Interop.AdapterAPI;
-using AppCultureInfo = System.Globalization.CultureInfo;
+using System.Globalization;
 using Step = NationalInstruments.TestStand.Interop.API.Step;
 
 namespace NationalInstruments.PackageBuilder.Plugins.TestStand
@@ -570,7 +570,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         public static PropertyObject GetPropertyLoaderSources(Step step)
         {
             // Looks up the fixed "PropertyLoaderSources" property on the step.
-            return step.AsPropertyObject().GetPropertyObject("PropertyLoaderSources", 0);
+            return step.AsPropertyObject().GetPropertyObject("PropertyLoaderSources", (int)PropertyOptions.PropOption_NoOptions);
         }
 
         /// <summary>
@@ -668,11 +668,11 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
                 // A non-null constant value whose root exists marks the expression as constant. A
                 // null value means the expression depends on runtime data.
-                var contextInt = expression.GetConstantValue();
+                var constantValue = expression.GetConstantValue();
 
-                if (contextInt != null)
+                if (constantValue != null)
                 {
-                    isConstant = contextInt.Exists(string.Empty, 0);
+                    isConstant = constantValue.Exists(string.Empty, (int)PropertyOptions.PropOption_NoOptions);
                 }
                 else
                 {
@@ -681,7 +681,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
                 // The value is read as a string whatever its type. A non-string result may throw
                 // here and then take the catch path.
-                result = returnValue.GetValString(string.Empty, 0);
+                result = returnValue.GetValString(string.Empty, (int)PropertyOptions.PropOption_NoOptions);
 
                 return true;
             }
@@ -734,7 +734,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // The library path is stored as an expression, so it goes through the same evaluation,
             // search and logging as other step paths. A null return means it could not be
             // resolved.
-            var expression = library.GetValString("LibraryPath", 0);
+            var expression = library.GetValString("LibraryPath", (int)PropertyOptions.PropOption_NoOptions);
             return EvaluatePathExpression(step, expression, tsEngineAccessor, logger, operation, findFile);
         }
 
@@ -744,7 +744,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
         /// <param name="step">The step.</param>
         public static PropertyObject GetLibrariesPropertyObject(Step step)
         {
-            return step.AsPropertyObject().GetPropertyObject("Libraries", 0);
+            return step.AsPropertyObject().GetPropertyObject("Libraries", (int)PropertyOptions.PropOption_NoOptions);
         }
 
         /// <summary>
@@ -829,7 +829,7 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
             // 'Step1'".
             return new[] {
                         "File not found in step:",
-                        string.Format(AppCultureInfo.InvariantCulture, "'{0}' Missing in Step '{1}'", missingFilePath, step.Name)
+                        string.Format(CultureInfo.InvariantCulture, "'{0}' Missing in Step '{1}'", missingFilePath, step.Name)
                     };
         }
 

@@ -44,13 +44,12 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
 
             // Only LabVIEW project files are inspected. Each of their transient dependencies that
             // is not on disk is reported by its SourcePath.
-            var missingOverridePpls = sourceItemsInDistribution
+            return sourceItemsInDistribution
                 .Where(sourceItem => TestStandUtility.IsLabVIEWProjectFile(sourceItem.AbsolutePath))
                 .SelectMany(sourceItem => sourceItem.TransientDependencies,
                     (sourceItem, transientDependency) => new { sourceItem, transientDependency })
                 .Where(a => !a.transientDependency.ExistsOnDisk)
                 .Select(a => a.transientDependency.SourcePath);
-            return missingOverridePpls;
         }
     }
 }
