@@ -533,9 +533,9 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     relativePath = NiLongPath.GetFileName(relativePath);
                     var containedPackedLibrary = viDependency.TransientDependencies
                         .Where(dependency => dependency.SourcePath.PathEndsWith(relativePath));
-                    foreach (var x in containedPackedLibrary)
+                    foreach (var packedLibrary in containedPackedLibrary)
                     {
-                        sourceOverridePplFullPath = x.SourcePath;
+                        sourceOverridePplFullPath = packedLibrary.SourcePath;
                         return true;
                     }
                 }

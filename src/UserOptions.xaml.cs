@@ -210,10 +210,10 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                     return false;
                 }
 
-                var windowsPathError = Validators.ValidateWindowsPath(Options.EnvironmentFilePath);
-                if (!string.IsNullOrEmpty(windowsPathError))
+                var environmentFileError = Validators.ValidateWindowsPath(Options.EnvironmentFilePath);
+                if (!string.IsNullOrEmpty(environmentFileError))
                 {
-                    MessageBox.Show("The environment file \"{0}\" is invalid.\n\n{1}".FormatUserText(Options.EnvironmentFilePath, windowsPathError));
+                    MessageBox.Show("The environment file \"{0}\" is invalid.\n\n{1}".FormatUserText(Options.EnvironmentFilePath, environmentFileError));
                     return false;
                 }
 
@@ -221,14 +221,14 @@ namespace NationalInstruments.PackageBuilder.Plugins.TestStand
                 // gets its own message.
                 if (!_fileSystemAccessor.FileExists(Options.EnvironmentFilePath))
                 {
-                    windowsPathError = "The specified file \"{0}\" does not exist.".FormatUserText(Options.EnvironmentFilePath);
-                    MessageBox.Show("The environment file \"{0}\" is invalid.\n\n{1}".FormatUserText(Options.EnvironmentFilePath, windowsPathError));
+                    environmentFileError = "The specified file \"{0}\" does not exist.".FormatUserText(Options.EnvironmentFilePath);
+                    MessageBox.Show("The environment file \"{0}\" is invalid.\n\n{1}".FormatUserText(Options.EnvironmentFilePath, environmentFileError));
                     return false;
                 }
 
-                if (!TestStandUtility.ValidateEnvironmentFile(Options.EnvironmentFilePath, out windowsPathError))
+                if (!TestStandUtility.ValidateEnvironmentFile(Options.EnvironmentFilePath, out environmentFileError))
                 {
-                    MessageBox.Show("The environment file \"{0}\" is invalid.\n\n{1}".FormatUserText(Options.EnvironmentFilePath, windowsPathError));
+                    MessageBox.Show("The environment file \"{0}\" is invalid.\n\n{1}".FormatUserText(Options.EnvironmentFilePath, environmentFileError));
                     return false;
                 }
 
